@@ -31,12 +31,6 @@ namespace NeoBuilder
         public fixed byte Filler2[3584];    // 0xE00 = 3584
     }
 
-    public interface Logger
-    {
-        void WriteLine(Log.Severity severity, string line, params Object[] pars);
-    }
-
-
     public enum LoadMode
     {
         NORMAL,         // normal loading

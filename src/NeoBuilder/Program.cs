@@ -101,13 +101,13 @@ namespace NeoBuilder
 
         public static bool BuildNeoFile(string zipfile, string dest, bool dirscan, string rname = null, string developer = null, string year = null, RomSet.Genre? genre = null, int screenshotNum = 0, string vv = null) 
         {
-            int i = zipfile.LastIndexOf('\\');
+            int i = zipfile.LastIndexOf(Path.DirectorySeparatorChar);
             int j = zipfile.LastIndexOf('.');
             string rfile = zipfile.Substring(i + 1, j - i - 1);
 
-            if (!String.IsNullOrEmpty(dest) && !dest.EndsWith("\\"))
+            if (!String.IsNullOrEmpty(dest) && !dest.EndsWith(Path.DirectorySeparatorChar))
             {
-                dest += "\\";
+                dest += Path.DirectorySeparatorChar;
             }
 
             RomSet rs = RomSets.Romsets.FirstOrDefault(x => x.RomFile == rfile);
@@ -379,7 +379,7 @@ namespace NeoBuilder
                     {
                         if (set.Parent != null)
                         {
-                            ZipFile zipparent = new ZipFile(zip.Name.Substring(0, zip.Name.LastIndexOf("\\") + 1) + set.Parent + ".zip");
+                            ZipFile zipparent = new ZipFile(zip.Name.Substring(0, zip.Name.LastIndexOf(Path.DirectorySeparatorChar) + 1) + set.Parent + ".zip");
                             ze = zipparent.FirstOrDefault(x => x.Crc == (int)rom.CRC);
                             if (ze == null)
                             {
@@ -388,7 +388,7 @@ namespace NeoBuilder
                                 {
                                     if (ze.Crc != (long)rom.CRC)
                                     {
-                                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);
+                                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);
                                         BadRom = true;
                                     }
                                 }
@@ -397,7 +397,7 @@ namespace NeoBuilder
                                     ze = zipparent.FirstOrDefault(x => x.FileName == rom.Name);
                                     if (ze != null && ze.Crc != (long)rom.CRC)
                                     {
-                                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);                                        
+                                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);                                        
                                         BadRom = true;
                                     }
                                 }
@@ -409,7 +409,7 @@ namespace NeoBuilder
                             ze = zip.FirstOrDefault(x => x.FileName == rom.Name);
                             if (ze != null && ze.Crc != (long)rom.CRC)
                             {
-                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);                                
+                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);                                
                                 BadRom = true;
                             }
                         }
@@ -456,7 +456,7 @@ namespace NeoBuilder
             {
                 if (set.Parent != null)
                 {
-                    ZipFile zipparent = new ZipFile(zip.Name.Substring(0, zip.Name.LastIndexOf("\\") + 1) + set.Parent + ".zip");
+                    ZipFile zipparent = new ZipFile(zip.Name.Substring(0, zip.Name.LastIndexOf(Path.DirectorySeparatorChar) + 1) + set.Parent + ".zip");
                     ze = zipparent.FirstOrDefault(x => x.Crc == (int)rom.CRC);
                     if (ze == null)
                     {
@@ -465,7 +465,7 @@ namespace NeoBuilder
                         {
                             if (ze.Crc != (long)rom.CRC)
                             {
-                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);
+                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);
                                 BadRom = true;
                             }                            
                         }
@@ -474,7 +474,7 @@ namespace NeoBuilder
                             ze = zipparent.FirstOrDefault(x => x.FileName == rom.Name);
                             if (ze != null && ze.Crc != (long)rom.CRC)
                             {
-                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);                                
+                                Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);                                
                                 BadRom = true;
                             }                          
                         }
@@ -486,7 +486,7 @@ namespace NeoBuilder
                     ze = zip.FirstOrDefault(x => x.FileName == rom.Name);
                     if (ze != null && ze.Crc != (long)rom.CRC)
                     {
-                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, ze.Crc.ToString("X8"), rom.CRC.ToString("X8"), set.RomFile);                                
+                        Log.WriteLine(Log.Severity.ERROR, "ERROR: Rom {0} CRC doesn't match. Expected {1}. Found {2} in {3}", rom.Name, rom.CRC.ToString("X8"), ze.Crc.ToString("X8"), set.RomFile);                                
                         BadRom = true;
                     }
                 }
@@ -639,7 +639,7 @@ namespace NeoBuilder
             }
             sr.Close();
 
-            string name = "";
+            string name = null;
             string developer = "";
             string year = "";
             string destdir = "";
@@ -653,7 +653,7 @@ namespace NeoBuilder
                 {
                     foreach (string file in Directory.EnumerateFiles(args[i + 1], "*.zip"))
                     {
-                        int x = file.LastIndexOf('\\');
+                        int x = file.LastIndexOf(Path.DirectorySeparatorChar);
                         int y = file.LastIndexOf('.');
 
                         if (x != -1 && y != -1)
@@ -672,7 +672,7 @@ namespace NeoBuilder
                             }
                             else
                             {
-                                x = file.LastIndexOf('\\');
+                                x = file.LastIndexOf(Path.DirectorySeparatorChar);
                                 y = file.LastIndexOf('.');
                                 var rfile2 = file.Substring(x + 1, y - x - 1);
                                 var rs = RomSets.Romsets.FirstOrDefault(z => z.RomFile == rfile2);
@@ -776,7 +776,7 @@ namespace NeoBuilder
                 else
                 {
                     {
-                        int x = args[i].LastIndexOf('\\');
+                        int x = args[i].LastIndexOf(Path.DirectorySeparatorChar);
                         int y = args[i].LastIndexOf('.');
                         if (x != -1 && y != -1)
                         {
