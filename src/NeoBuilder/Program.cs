@@ -598,7 +598,7 @@ namespace NeoBuilder
 
         static void Main(string[] args)
         {
-            string[] delphiApps = new string[]
+            string[] skippedRomsets = new string[]
             {
                 "neogeo",
                 "kof10th",
@@ -661,7 +661,7 @@ namespace NeoBuilder
                             string rfile = file.Substring(x + 1, y - x - 1);
                             Log.WriteLine(Log.Severity.INFO, file);
 
-                            if (delphiApps.Contains(rfile))
+                            if (skippedRomsets.Contains(rfile))
                             {
                                 Log.WriteLine(Log.Severity.INFO, "Skipping");
                                 continue;
@@ -781,7 +781,7 @@ namespace NeoBuilder
                         if (x != -1 && y != -1)
                         {
                             string rfile2 = args[i].Substring(x + 1, y - x - 1);
-                            if (delphiApps.Contains(rfile2))
+                            if (skippedRomsets.Contains(rfile2))
                             {
                                 Log.WriteLine(Log.Severity.INFO, "Skipping");
                                 continue;
