@@ -49,7 +49,6 @@ namespace NeoBuilder
 			ERROR
 		};
 		public static void WriteLine( Severity severity, string line, params object[] pars ) {
-			string str = string.Format( line, pars );
 			if ( severity == Severity.ERROR ) {
 				// Only send error messages to the stream that logs errors
 				DstStreamError.WriteLine( severity, line, pars );

@@ -672,14 +672,11 @@ namespace NeoBuilder
                             }
                             else
                             {
-                                x = file.LastIndexOf(Path.DirectorySeparatorChar);
-                                y = file.LastIndexOf('.');
-                                var rfile2 = file.Substring(x + 1, y - x - 1);
-                                var rs = RomSets.Romsets.FirstOrDefault(z => z.RomFile == rfile2);
+                                var rs = RomSets.Romsets.FirstOrDefault(z => z.RomFile == rfile);
                                 if (rs != null)
                                 {
                                     rs.Processed = true;
-                                    Log.CorrectRomsetAdded(rfile2);
+                                    Log.CorrectRomsetAdded(rfile);
                                 }
                             }
                             GC.Collect();

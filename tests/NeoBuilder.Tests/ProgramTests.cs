@@ -224,11 +224,14 @@ namespace NeoBuilder.Tests
             MakeSet(roms, "quizkofk", leftOut: "080-v1.v1");
             File.Copy(parent, Path.Combine(roms, "neogeo.zip"));
             File.Copy(parent, Path.Combine(roms, "zzz.zip"));
+            File.Copy(parent, Path.Combine(roms, "mslug.zip"));
+            File.WriteAllText(Path.Combine(work, "mslug.neo"), "built before");
 
             Run("-d", roms);
 
-            Assert.Equal(new[] { "quizkof.neo", "quizkofk.neo" }, Directory.GetFiles(work, "*.neo").Select(Path.GetFileName).OrderBy(x => x));
-            Assert.EndsWith("Missing MAME romsets: \nnam1975 - NAM-1975\nmslug - Metal Slug - Super Vehicle-001\n", Log("Conversion.log"));
+            Assert.Equal(new[] { "mslug.neo", "quizkof.neo", "quizkofk.neo" }, Directory.GetFiles(work, "*.neo").Select(Path.GetFileName).OrderBy(x => x));
+            Assert.Equal("built before", File.ReadAllText(Path.Combine(work, "mslug.neo")));
+            Assert.EndsWith("Missing MAME romsets: \nnam1975 - NAM-1975\n", Log("Conversion.log"));
             Assert.Contains(Path.Combine(roms, "neogeo.zip") + "\nSkipping\n", Log("Conversion.log"));
             Assert.Equal("Skipping unknown romset zzz\n", Log("Error.log"));
         }
