@@ -52,7 +52,7 @@ namespace NeoBuilder
                     ms.Read(b, 0, 4);
                     ms.Dispose();
 
-                    if (b[0] == 0x10 && b[1] == 0x00 && b[2] == 0x00 && b[3] == 243)
+                    if (b[0] == 0x10 && b[1] == 0x00 && b[2] == 0x00 && b[3] == 0xF3)
                     {
                         Log.WriteLine(Log.Severity.INFO, "Detected reversed half P1");
                         rs.P = new RomEntry[2];
@@ -165,14 +165,14 @@ namespace NeoBuilder
                 }
 
                 NeoFile nf = new NeoFile();
-                nf.header1 = 78;
-                nf.header2 = 69;
-                nf.header3 = 79;
+                nf.header1 = 0x4E;
+                nf.header2 = 0x45;
+                nf.header3 = 0x4F;
                 nf.version = 1;
                 nf.PSize = (uint)areas.P.Length;
-                if (nf.PSize > 9437184)
+                if (nf.PSize > 0x900000)
                 {
-                    nf.PSize = 9437184;
+                    nf.PSize = 0x900000;
                 }
                 if (areas.S != null)
                 {
